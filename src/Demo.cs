@@ -1,11 +1,9 @@
 using System;
 using SlimDX;
 using SlimDX.D3DCompiler;
-using SlimDX.Direct3D9;
 using SlimDX.Direct3D11;
 using SlimDX.DXGI;
 using SlimDX.Windows;
-using AlphaMode = SlimDX.Direct3D11.AlphaMode;
 using MessageBox = System.Windows.Forms.MessageBox;
 using Resource = SlimDX.Direct3D11.Resource;
 using ResourceOptionFlags = SlimDX.Direct3D11.ResourceOptionFlags;
@@ -14,8 +12,6 @@ using singlet3 = SlimDX.Vector3;
 using System.Windows.Forms;
 using Un4seen.Bass;
 
-using Un4seen.BassWasapi;
-using Un4seen.Bass.AddOn.Fx;
 using Buffer = SlimDX.Direct3D11.Buffer;
 using Device = SlimDX.Direct3D11.Device;
 

@@ -5,11 +5,9 @@ using System.Linq;
 using System.Text;
 
 using SlimDX;
-using SlimDX.Direct3D9;
 using SlimDX.Direct3D11;
 using SlimDX.DXGI;
 using SlimDX.Windows;
-using AlphaMode = SlimDX.Direct3D11.AlphaMode;
 using Resource = SlimDX.Direct3D11.Resource;
 using ResourceOptionFlags = SlimDX.Direct3D11.ResourceOptionFlags;
 using System.Windows.Forms;

@@ -11,7 +11,7 @@ using SlimDX.Direct3D11;
 using SlimDX.D3DCompiler;
 using SlimDX.DXGI;
 
-using Device = SyncTrackerClient.Device;
+using Device = Lorvetro.Device;
 using Timer = System.Windows.Forms.Timer;
 
 namespace Lorvetro
@@ -23,7 +23,7 @@ namespace Lorvetro
 
         private Audio _audio;
 
-        private SyncTrackerClient.Device _sync;
+        private Device _sync;
 
         private bool _exitNow;
 

@@ -5,18 +5,13 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Mix;
-using Un4seen.Bass.AddOn.Fx;
-using Un4seen.Bass.Misc;
 using Buffer = SlimDX.Direct3D11.Buffer;
 using SlimDX;
 using SlimDX.Direct3D11;
 using SlimDX.DXGI;
 using SlimDX.Windows;
-using AlphaMode = SlimDX.Direct3D11.AlphaMode;
 using Resource = SlimDX.Direct3D11.Resource;
 using ResourceOptionFlags = SlimDX.Direct3D11.ResourceOptionFlags;
-using SlimDX.Multimedia;
 using System.Media;
 
 namespace Lorvetro

@@ -1130,7 +1130,7 @@ namespace Lorvetro
             Translate(0, -minv.Y, 0);
         }
         
-        public void InitGpuBuffers(Device device, EffectTechnique technique)
+        public void InitGpuBuffers(SlimDX.Direct3D11.Device device, EffectTechnique technique)
         {
             int numStreams = 0;
 
@@ -1233,7 +1233,7 @@ namespace Lorvetro
             boundingSpheres = null;
         }
 
-        void Draw(ref Device device, Effect effect, EffectTechnique technique, ConstantBuffer uniforms, Texture tex=null, Texture tex2=null, 
+        void Draw(ref SlimDX.Direct3D11.Device device, Effect effect, EffectTechnique technique, ConstantBuffer uniforms, Texture tex=null, Texture tex2=null, 
                                                                                                 Texture tex3 = null, Texture tex4 = null, 
                                                                                                 Texture tex5 = null, int numFaces = -1)
         {

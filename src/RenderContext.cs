@@ -2,8 +2,6 @@ using System;
 using SlimDX;
 using Device = SlimDX.Direct3D11.Device;
 using Resource = SlimDX.Direct3D11.Resource;
-using MapFlags = SlimDX.Direct3D11.MapFlags;
-using MapMode = SlimDX.Direct3D11.MapMode;
 using SlimDX.Direct3D11;
 using System.Runtime.CompilerServices;
 
@@ -14,7 +12,7 @@ namespace Lorvetro {
     /// releases the device passed in.
     /// </summary>
     public class RenderContext : IDisposable {
-        public Device d3d;
+        public SlimDX.Direct3D11.Device d3d;
         private RenderTargetView rtv;
         private DepthStencilView dsv;
         private byte clearStencil = 0;
@@ -27,7 +25,7 @@ namespace Lorvetro {
         private Color4 clearColor = new Color4(0.0f, 0.1f, 0.11f, 0.12f);
         private float clearDepth = 1.0f;
         private ConstantBuffer cb;
-        public RenderContext(ref Device dev) {
+        public RenderContext(ref SlimDX.Direct3D11.Device dev) {
             d3d = dev;
         }
 

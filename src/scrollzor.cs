@@ -4,14 +4,10 @@ using System.Linq;
 using SlimDX;
 using SlimDX.DXGI;
 using SlimDX.D3DCompiler;
-using SlimDX.Multimedia;
 using SlimDX.Windows;
 using SlimDX.Direct3D11;
-using SlimDX.Direct3D10;
 using Device = SlimDX.Direct3D11.Device;
 using Resource = SlimDX.Direct3D11.Resource;
-using MapFlags = SlimDX.Direct3D11.MapFlags;
-using MapMode = SlimDX.Direct3D11.MapMode;
 using System.Text;
 
 
