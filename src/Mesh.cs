@@ -16,6 +16,7 @@ namespace Lorvetro
         {
             public BoundingSphere sphere;
             public int firstFace;
+            // One past the part's last face: an end index, as Append and the intersection loops use it.
             public int faceCount;
 
             public Bounds()
@@ -89,8 +90,8 @@ namespace Lorvetro
             {
                 isectPoint = Vector3.Zero;
 
-                float d0 = Vector3.Dot(Vector3.Subtract(p0,v0), n) + pd;
-                float d1 = Vector3.Dot(Vector3.Subtract(p1,v0), n) + pd;
+                float d0 = Vector3.Dot(p0, n) + pd;
+                float d1 = Vector3.Dot(p1, n) + pd;
 
                 // The segment crosses the plane only when its ends have signed distances of
                 // opposite sign; an end lying exactly on the plane gives a product of zero and is
@@ -100,7 +101,7 @@ namespace Lorvetro
                 // from the plane.
                 if (Math.Abs(d1 - d0) < 0.0000001f) return false;
 
-                float t = -d0 / (d1 * d0);
+                float t = -d0 / (d1 - d0);
                 Vector3 pt = Vector3.Lerp(p0, p1, t);
 
                 if (Vector3.Dot(t0, Vector3.Subtract(pt, v0)) < 0.0f) return false;
@@ -720,7 +721,7 @@ namespace Lorvetro
                 }
             }
 
-            boundingSpheres.Add(new Bounds(m.localBounds, numFace, m.numFace));
+            boundingSpheres.Add(new Bounds(m.localBounds, numFace, numF));
             // The overall bound grows to enclose both meshes.
             localBounds=BoundingSphere.Merge(localBounds, m.localBounds);
 
