@@ -55,6 +55,7 @@ namespace Lorvetro
 
         // models
         Mesh _quad;
+        Scrollzor _scrollzor;
 
         // syncs
         Track _tSun;
@@ -317,6 +318,9 @@ namespace Lorvetro
 
             _credits = new Texture(_ctx.d3d, "data/credits.png", Format.Unknown);
             _disposables.Add(_credits);
+
+            _scrollzor = new Scrollzor();
+            _disposables.Add(_scrollzor);
 
             Cursor.Current = Cursors.WaitCursor;
 
@@ -1185,6 +1189,8 @@ namespace Lorvetro
                             _probes[i2].DrawMesh(_ctx, effect, litTech, _detailTex, probeMatrix);
                         }
                     }
+
+                    _scrollzor.Draw(_ctx, _ctx.time, _detailTex, effect, litTech);
                     
                     _quad.DrawMesh(_ctx, _effects["TexTri"], _effects["TexTri"].GetTechniqueByName("KaareSol"), null, view);
 
