@@ -7,7 +7,7 @@ namespace Lorvetro.Tests
 {
     public class AudioTests
     {
-        static Audio Music()
+        internal static Audio Music()
         {
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[1024]);

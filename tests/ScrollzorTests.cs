@@ -43,7 +43,7 @@ namespace Lorvetro.Tests
 
             Directory.SetCurrentDirectory(dir);
             try { Assert.Throws<FileNotFoundException>(() => new Scrollzor()); }
-            finally { Directory.SetCurrentDirectory(shipped); Directory.Delete(dir, true); }
+            finally { Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); Directory.Delete(dir, true); }
         }
     }
 }
