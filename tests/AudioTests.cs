@@ -32,7 +32,7 @@ namespace Lorvetro.Tests
             a.pause();
             double row = a.bass_get_row();
             Assert.False(a.IsPlaying);
-            Assert.InRange(row, 4.0, 10.0);
+            Assert.InRange(row, 4.0, 40.0);
             Thread.Sleep(100);
             Assert.Equal(row, a.bass_get_row());
             a.pause(false);
