@@ -10,7 +10,7 @@ namespace Un4seen.Bass
     [Flags]
     public enum BASSInit { BASS_DEVICE_DEFAULT = 0 }
     [Flags]
-    public enum BASSFlag { BASS_DEFAULT = 0, BASS_SAMPLE_FLOAT = 256 }
+    public enum BASSFlag { BASS_SAMPLE_FLOAT = 256 }
     public enum BASSMode { BASS_POS_BYTE = 0 }
     public enum BASSActive { BASS_ACTIVE_STOPPED = 0, BASS_ACTIVE_PLAYING = 1, BASS_ACTIVE_PAUSED = 3 }
     public enum BASSError { BASS_OK = 0, BASS_ERROR_FILEOPEN = 2, BASS_ERROR_HANDLE = 5, BASS_ERROR_POSITION = 7, BASS_ERROR_INIT = 8, BASS_ERROR_ALREADY = 14 }

@@ -19,7 +19,7 @@ namespace SlimDX.DXGI
     [Flags]
     public enum Usage { RenderTargetOutput = 32 }
     [Flags]
-    public enum SwapChainFlags { None = 0, AllowModeSwitch = 2 }
+    public enum SwapChainFlags { AllowModeSwitch = 2 }
     [Flags]
     public enum PresentFlags { None = 0 }
     [Flags]
@@ -27,7 +27,7 @@ namespace SlimDX.DXGI
 
     public struct SampleDescription
     {
-        public int Count, Quality;
+        internal int Count, Quality;
         public SampleDescription(int count, int quality) { Count = count; Quality = quality; }
     }
 
@@ -65,8 +65,8 @@ namespace SlimDX.DXGI
         readonly Stopwatch clock = Stopwatch.StartNew();
 
         public SlimDX.Direct3D11.Device Device { get; private set; }
-        public SwapChainDescription Description { get; private set; }
-        public bool IsFullScreen { get; private set; }
+        internal SwapChainDescription Description { get; private set; }
+        internal bool IsFullScreen { get; private set; }
         internal Texture2D BackBuffer { get; private set; }
 
         internal SwapChain(SlimDX.Direct3D11.Device device, SwapChainDescription description)

@@ -9,8 +9,8 @@ using SlimDX.DXGI;
 namespace SlimDX.Direct3D11
 {
     [Flags]
-    public enum BindFlags { None = 0, VertexBuffer = 1, IndexBuffer = 2, ConstantBuffer = 4, ShaderResource = 8, RenderTarget = 32, DepthStencil = 64 }
-    public enum ResourceUsage { Default, Immutable, Dynamic, Staging }
+    public enum BindFlags { VertexBuffer = 1, IndexBuffer = 2, ConstantBuffer = 4, ShaderResource = 8, RenderTarget = 32, DepthStencil = 64 }
+    public enum ResourceUsage { Default, Immutable }
     [Flags]
     public enum CpuAccessFlags { None = 0 }
     [Flags]
@@ -18,16 +18,16 @@ namespace SlimDX.Direct3D11
     [Flags]
     public enum DepthStencilClearFlags { Depth = 1, Stencil = 2 }
     [Flags]
-    public enum FilterFlags { None = 1, Box = 5 }
+    public enum FilterFlags { Box = 5 }
     [Flags]
     public enum DepthStencilViewFlags { None = 0 }
-    public enum PrimitiveTopology { Undefined, TriangleList = 4 }
+    public enum PrimitiveTopology { TriangleList = 4 }
     public enum DriverType { Hardware = 1 }
     [Flags]
     public enum DeviceCreationFlags { None = 0 }
-    public enum ShaderResourceViewDimension { Unknown, Texture2D = 4 }
-    public enum RenderTargetViewDimension { Unknown, Texture2D = 4 }
-    public enum DepthStencilViewDimension { Unknown, Texture2D = 3 }
+    public enum ShaderResourceViewDimension { Texture2D = 4 }
+    public enum RenderTargetViewDimension { Texture2D = 4 }
+    public enum DepthStencilViewDimension { Texture2D = 3 }
 
     public class Device : IDisposable
     {
@@ -81,7 +81,7 @@ namespace SlimDX.Direct3D11
 
     public class Texture2D : Resource
     {
-        public Texture2DDescription Description { get; private set; }
+        internal Texture2DDescription Description { get; private set; }
         internal byte[] FileBytes { get; private set; }
 
         public Texture2D(Device device, Texture2DDescription description)
@@ -99,9 +99,9 @@ namespace SlimDX.Direct3D11
 
     public class BufferDescription
     {
-        public int SizeInBytes, StructureByteStride;
-        public ResourceUsage Usage;
-        public BindFlags BindFlags;
+        internal int SizeInBytes, StructureByteStride;
+        internal ResourceUsage Usage;
+        internal BindFlags BindFlags;
 
         public BufferDescription(int sizeInBytes, ResourceUsage usage, BindFlags bindFlags, CpuAccessFlags cpuAccessFlags,
                                  ResourceOptionFlags optionFlags, int structureByteStride)
@@ -115,7 +115,7 @@ namespace SlimDX.Direct3D11
 
     public class Buffer : Resource
     {
-        public BufferDescription Description { get; private set; }
+        internal BufferDescription Description { get; private set; }
         internal byte[] Data { get; private set; }
 
         /// <summary>Takes SizeInBytes bytes from the stream, which must hold them.</summary>
@@ -153,7 +153,7 @@ namespace SlimDX.Direct3D11
 
     public abstract class ResourceView : IDisposable
     {
-        public Resource Resource { get; private set; }
+        internal Resource Resource { get; private set; }
 
         protected ResourceView(Resource resource)
         {
@@ -183,15 +183,16 @@ namespace SlimDX.Direct3D11
 
     public struct Viewport
     {
-        public float X, Y, Width, Height;
+        internal float X, Y;
+        public float Width, Height;
         public Viewport(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
     }
 
     public struct InputElement
     {
-        public string SemanticName;
-        public int SemanticIndex, AlignedByteOffset, Slot;
-        public Format Format;
+        internal string SemanticName;
+        internal int SemanticIndex, AlignedByteOffset, Slot;
+        internal Format Format;
 
         public InputElement(string name, int index, Format format, int offset, int slot)
         {
@@ -201,7 +202,7 @@ namespace SlimDX.Direct3D11
 
     public class InputLayout : IDisposable
     {
-        public InputElement[] Elements { get; private set; }
+        internal InputElement[] Elements { get; private set; }
 
         public InputLayout(Device device, ShaderSignature signature, InputElement[] elements)
         {
@@ -215,8 +216,8 @@ namespace SlimDX.Direct3D11
     public struct VertexBufferBinding
     {
         public Buffer Buffer { get; private set; }
-        public int Stride { get; private set; }
-        public int Offset { get; private set; }
+        internal int Stride { get; private set; }
+        internal int Offset { get; private set; }
 
         public VertexBufferBinding(Buffer buffer, int stride, int offset) : this() { Buffer = buffer; Stride = stride; Offset = offset; }
     }
@@ -312,8 +313,8 @@ namespace SlimDX.Direct3D11
 
     public class EffectTechnique
     {
-        public string Name { get; private set; }
-        public bool IsValid { get; private set; }
+        internal string Name { get; private set; }
+        internal bool IsValid { get; private set; }
         internal EffectTechnique(string name, bool valid) { Name = name; IsValid = valid; }
 
         public EffectPass GetPassByIndex(int index) { return new EffectPass(this); }
@@ -334,8 +335,8 @@ namespace SlimDX.Direct3D11
 
     public class EffectVariable
     {
-        public string Name { get; private set; }
-        public bool IsValid { get; private set; }
+        internal string Name { get; private set; }
+        internal bool IsValid { get; private set; }
         internal EffectVariable(string name, bool valid) { Name = name; IsValid = valid; }
 
         public EffectResourceVariable AsResource() { return new EffectResourceVariable(this); }

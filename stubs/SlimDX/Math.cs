@@ -252,7 +252,7 @@ namespace SlimDX
 
     public struct Ray
     {
-        public Vector3 Position, Direction;
+        internal Vector3 Position, Direction;
         public Ray(Vector3 position, Vector3 direction) { Position = position; Direction = direction; }
     }
 
