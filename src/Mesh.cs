@@ -77,9 +77,9 @@ namespace Lorvetro
                 // plane.
                 pd = -Vector3.Dot(n, p0);
 
-                t0 = Vector3.Cross(p1, p0);
-                t1 = Vector3.Cross(p2, p1);
-                t2 = Vector3.Cross(p0, p2);
+                t0 = Vector3.Cross(n, Vector3.Subtract(p1, p0));
+                t1 = Vector3.Cross(n, Vector3.Subtract(p2, p1));
+                t2 = Vector3.Cross(n, Vector3.Subtract(p0, p2));
 
                 this.v0 = p0;
                 this.v1 = p1;

@@ -18,6 +18,12 @@ namespace Lorvetro.Tests
 
             Assert.False(tri.LineIntersect(new Vector3(0.8f, 0.8f, 0), new Vector3(0.8f, 0.8f, 8), out hit));
             Assert.False(tri.LineIntersect(new Vector3(-0.5f, -0.5f, 0), new Vector3(-0.5f, -0.5f, 4), out hit));
+
+            // The same triangle behind the origin faces away from it.
+            Mesh.Triangle away = new Mesh.Triangle(new Vector3(-1, -1, -5), new Vector3(-1, 1, -5), new Vector3(1, -1, -5));
+            Assert.True(away.LineIntersect(new Vector3(-0.5f, -0.5f, 0), new Vector3(-0.5f, -0.5f, -8), out hit));
+            Assert.Equal(-5.0f, hit.Z, 4);
+            Assert.False(away.LineIntersect(new Vector3(0.8f, 0.8f, 0), new Vector3(0.8f, 0.8f, -8), out hit));
         }
 
         static Mesh QuadAt(float x, float z)
