@@ -94,9 +94,7 @@ namespace Lorvetro
 
             // Exchange Protocol Header
             ns.Write(str2bytes(CLIENT_GREET, CLIENT_GREET.Length), 0, CLIENT_GREET.Length);
-            // A single Read may return fewer bytes than asked for, and the string comparison then
-            // fails.
-            ns.Read(server_greet, 0, SERVER_GREET.Length);
+            read_all(ns, server_greet, SERVER_GREET.Length);
             string s = new string(bytes2char(server_greet));
 
             //succesfull connect.
@@ -136,8 +134,8 @@ namespace Lorvetro
         }
 
         /// <summary>
-        /// GET_TRACK message: the command byte, a big-endian track index, a big-endian name length,
-        /// then the name bytes.
+        /// GET_TRACK message: the command byte, a big-endian track index, a big-endian name length
+        /// in UTF-8 bytes, then the name bytes.
         /// </summary>
         private void request_track_data(String name, int idx)
         {
@@ -145,16 +143,15 @@ namespace Lorvetro
             string idxstr = idx.ToString();
             byte[] id = str2bytes(idxstr, 4);
             byte[] n = int2bytes(idx);
-            byte[] sz = int2bytes(name.Length);
-            // The buffer is sized by the character count, so names with multi-byte UTF-8
-            // characters do not fit in it.
-            byte[] str = str2bytes(name, name.Length);
+            int len = Encoding.UTF8.GetByteCount(name);
+            byte[] sz = int2bytes(len);
+            byte[] str = str2bytes(name, len);
 
             NetworkStream s = sock.GetStream();
             s.WriteByte(GET_TRACK);
             s.Write(n, 0, 4);
             s.Write(sz, 0, 4);
-            s.Write(str, 0, name.Length);
+            s.Write(str, 0, len);
         }
 
         /// <summary>
@@ -176,11 +173,8 @@ namespace Lorvetro
 
         private void sync_connect(String host = "localhost", UInt16 port = 1338)
         {
-            //shutdown old socket if its active
-            if (sock.Connected)
-            {
-                sock.Close();
-            }
+            //shutdown old socket: it is no longer connected but still holds its handle
+            sock.Close();
 
             // Create New Server Connection
             server_connect(host, port);
@@ -203,6 +197,8 @@ namespace Lorvetro
             if (!sock.Connected)
             {
                 sync_connect();
+                // The editor is still away: try again on the next frame.
+                if (!sock.Connected) return;
             }
 
             NetworkStream s = sock.GetStream();
@@ -226,7 +222,7 @@ namespace Lorvetro
                     case SET_ROW:
                         {
                             byte[] roww = new byte[4];
-                            sock.GetStream().Read(roww, 0, 4);
+                            read_all(sock.GetStream(), roww, 4);
                             recv_row = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(roww, 0));
                             set_row(recv_row);
                         }
@@ -261,9 +257,17 @@ namespace Lorvetro
                 {
                     byte CMD = SET_ROW;
                     int rowx = IPAddress.HostToNetworkOrder(recv_row);
-                    s.WriteByte(CMD);
-                    s.Write(BitConverter.GetBytes(rowx), 0, 4);
-                    row = recv_row;
+                    try
+                    {
+                        s.WriteByte(CMD);
+                        s.Write(BitConverter.GetBytes(rowx), 0, 4);
+                        row = recv_row;
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // The editor has gone; the socket is no longer connected, so the next
+                        // update reconnects.
+                    }
                 }
             }
         }
@@ -292,9 +296,9 @@ namespace Lorvetro
             byte[] data = new byte[4]; 
     
             NetworkStream ns = sock.GetStream();
-            ns.Read(data, 0, 4);
+            read_all(ns, data, 4);
             track = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, 0));
-            ns.Read(data, 0, 4);
+            read_all(ns, data, 4);
             int row = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, 0));
             this.data.Tracks[track].sync_del_key(row);
         }
@@ -312,7 +316,7 @@ namespace Lorvetro
 
             NetworkStream ns = sock.GetStream();
             data_buf = new byte[13];
-            ns.Read(data_buf, 0, 13);
+            read_all(ns, data_buf, 13);
 
             track = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data_buf, 0));
             row = BitConverter.ToInt32(data_buf, 4);
@@ -382,6 +386,15 @@ namespace Lorvetro
         {
             UTF8Encoding encoding = new UTF8Encoding();
             return encoding.GetChars(s);
+        }
+        /// <summary>
+        /// Reads until len bytes have come, as a message may arrive in several segments; stops
+        /// early only when the connection has closed.
+        /// </summary>
+        private void read_all(NetworkStream ns, byte[] b, int len)
+        {
+            for (int got = 0, n; got < len; got += n)
+                if ((n = ns.Read(b, got, len - got)) == 0) return;
         }
     }
 }

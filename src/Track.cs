@@ -170,17 +170,18 @@ namespace Lorvetro
             // the same order by save_data; existing keys are replaced and are stored without
             // sorting.
             keys = new List<Key>();
-            BinaryReader fileReader = new BinaryReader(file);
-
-            int nKeys = fileReader.ReadInt32();
-            for (int i = 0; i < nKeys; i++)
+            // Closing the reader closes the file too, also when a short file makes a read throw.
+            using (BinaryReader fileReader = new BinaryReader(file))
             {
-                int newRow = fileReader.ReadInt32();
-                float newVal = fileReader.ReadSingle();
-                Key.KeyType newType = (Key.KeyType)fileReader.ReadByte();
-                keys.Add(new Key(newRow, newVal, newType));
+                int nKeys = fileReader.ReadInt32();
+                for (int i = 0; i < nKeys; i++)
+                {
+                    int newRow = fileReader.ReadInt32();
+                    float newVal = fileReader.ReadSingle();
+                    Key.KeyType newType = (Key.KeyType)fileReader.ReadByte();
+                    keys.Add(new Key(newRow, newVal, newType));
+                }
             }
-            fileReader.Close();
             return 0;
         }
 

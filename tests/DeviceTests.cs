@@ -103,6 +103,24 @@ namespace Lorvetro.Tests
         }
 
         [Fact]
+        public void WhenTheEditorIsGoneFramesGoOnWhileTheReconnectFails()
+        {
+            Audio audio = AudioTests.Music();
+            Device device = new Device("sync", audio, Demo.Mode.SYNC);
+            Task<NetworkStream> editor = Editor("hello, demo!");
+            Assert.True(device.server_connect("localhost", Port));
+            editor.Result.Close();
+            listener.Stop();
+
+            audio.Play();
+            for (int frame = 0; frame < 5; frame++)
+            {
+                Thread.Sleep(100);
+                device.update(0);
+            }
+        }
+
+        [Fact]
         public void CompoModeConnectsWithoutANetworkAndLoadsTheTrackFiles()
         {
             DemoTests.Values(Demo.Mode.COMPO);
