@@ -57,16 +57,16 @@ namespace Lorvetro
         Mesh _quad;
         Scrollzor _scrollzor;
 
-        // syncs
-        Track _tSun;
-        Track _tBlur;
-        Track _tOverlay;
-        Track _tMode;
-        Track _tProbes;
-        Track _tStation;
-        Track _tWar;
-        Track _tFade;
-        Track _tZCam;
+        // syncs; without a sync device they stay these empty tracks, whose values are all 0
+        Track _tSun = new Track("sun");
+        Track _tBlur = new Track("blur");
+        Track _tOverlay = new Track("Overlay");
+        Track _tMode = new Track("mode");
+        Track _tProbes = new Track("probes");
+        Track _tStation = new Track("probes");
+        Track _tWar = new Track("war");
+        Track _tFade = new Track("fade");
+        Track _tZCam = new Track("zcam");
 
         #region temp variables (for asynchronous modelling/animation loading)
         private Texture _detailTex;
@@ -228,14 +228,14 @@ namespace Lorvetro
 
         /// <summary>
         /// The helper direction (p0 + p1) is treated as the normal seed, then re-orthogonalised
-        /// through the cross products so t, n and b are perpendicular. If p0 + p1 is parallel to t,
-        /// or p0 equals p1, the normalise calls produce NaNs.
+        /// through the cross products so t, n and b are perpendicular unit vectors. If p0 + p1 is
+        /// parallel to t, or p0 equals p1, the normalise calls produce NaNs.
         /// </summary>
         private void CreateFrenetFrame(Vector3 p0, Vector3 p1, out Vector3 t, out Vector3 n, out Vector3 b)
         {
             t = Vector3.Normalize(Vector3.Subtract(p1, p0));
             n = Vector3.Normalize(Vector3.Add(p0, p1));
-            b = Vector3.Cross(t, n);
+            b = Vector3.Normalize(Vector3.Cross(t, n));
             n = Vector3.Cross(b, t);
         }
 
@@ -279,11 +279,17 @@ namespace Lorvetro
             
             SetupTickTimer();
 
+            // SetupModels has subscribed it already; twice would run each key twice.
+            _form.KeyUp -= new KeyEventHandler(KeyMofo);
             _form.KeyUp += new KeyEventHandler(KeyMofo);
         }
 
         private void SetupTickTimer()
         {
+            // SetupForm has started the tick timer already; a second one would add its own 20 ms
+            // a tick and run the time twice as fast.
+            if (_timer != null) return;
+
             _timer = new Timer();
             _disposables.Add(_timer);
 
@@ -769,17 +775,16 @@ namespace Lorvetro
             }
             catch (Exception ee)
             {
-                // On failure both messages are shown and null is returned, so the caller's
-                // RenderContext receives a null device.
+                // On failure both messages are shown and the error is thrown on, so no engine is
+                // built without a device.
                 MessageBox.Show(ee.Message + (ee.InnerException != null ? ee.InnerException.Message : string.Empty));
                 MessageBox.Show(" IsWindowed " + desc.IsWindowed +
                     "\n Modedescription " + desc.ModeDescription +
                     "\n Scaling " + desc.ModeDescription.Scaling +
                     "\n Scanline " + desc.ModeDescription.ScanlineOrdering +
                     "\n Format " + desc.ModeDescription.Format);
+                throw;
             }
-
-            return null;
         }
 
 
@@ -809,8 +814,8 @@ namespace Lorvetro
         void _timer_Tick(object sender, EventArgs e)
         {
             // Time is advanced by a fixed 20 ms per tick rather than by measured elapsed time, so
-            // _ctx.time drifts if ticks are delayed. Each started timer adds its own increment;
-            // both SetupForm and SetupTickTimer start one with this handler.
+            // _ctx.time drifts if ticks are delayed. Only the timer SetupForm starts has this
+            // handler.
             _ctx.time += (float)_timer.Interval / 1000.0f;
         }
 
@@ -933,6 +938,7 @@ namespace Lorvetro
                     StreamReader sr = File.OpenText(file.FullName);
 
                     string shaderSrc = sr.ReadToEnd();
+                    sr.Close();
 
                     // Every compile adds new bytecode and effect objects to _disposables. A
                     // replaced effect is removed from the dictionary but stays alive until
@@ -1143,6 +1149,9 @@ namespace Lorvetro
                         _camP0 = _camP0InProgress;
                         _camP1 = _camP1InProgress;
                         _camTarget = _camTargetInProgress;
+                        // The last scene's probes and explosions are replaced, so their buffers go.
+                        if (_probes != null) _probes.ForEach(p => p.Dispose());
+                        if (_explosions != null) _explosions.Dispose();
                         _probes = _probesInProgress;
                         _probeTransform = _probeTransformInProgress;
                         _laserTorpedos = _laserTorpedosInProgress;

@@ -79,11 +79,13 @@ namespace Lorvetro
         }
 
         /// <summary>
-        /// Frees the pinned buffer, so the stream must not be played or seeked after this call.
+        /// Frees the stream and then the pinned buffer, so the stream must not be played or seeked
+        /// after this call.
         /// </summary>
         public void stop()
         {
             Bass.BASS_ChannelStop(stream);
+            Bass.BASS_StreamFree(stream);
             _hGCFile.Free();
         }
         /// <summary>

@@ -128,7 +128,7 @@ namespace Lorvetro
 
         /// <summary>
         /// Maps a format to the one used by the shader resource view; it differs from
-        /// typeLessTextureView only for D24_UNorm_S8_UInt.
+        /// typeLessTextureView for the depth formats, which a view reads as typed colour.
         /// </summary>
         private Format typeLessShaderView(Format fmt)
         {
@@ -137,7 +137,7 @@ namespace Lorvetro
             switch (fmt)
             {
                 case Format.D32_Float:
-                    return Format.R32_Typeless;
+                    return Format.R32_Float;
                 case Format.D24_UNorm_S8_UInt:
                     return Format.R24_UNorm_X8_Typeless;
                 case Format.R8G8B8A8_UNorm:

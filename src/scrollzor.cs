@@ -38,9 +38,8 @@ namespace Lorvetro {
                     scrollMesh.Translate(0, 0, -15); //move mesh pointer
                 }
             }
-            // The reset assumes 15 units per character, spaces included. With spaces advancing
-            // only 5, the mesh stays offset by 10 per space.
-            scrollMesh.Translate(0, 0, 15 * len); //reset pointer
+            // The reset undoes 15 units per letter and 5 per space.
+            scrollMesh.Translate(0, 0, 15 * len - 10 * text.Count(c => c == ' ')); //reset pointer
 
         }
 

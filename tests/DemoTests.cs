@@ -24,7 +24,7 @@ namespace Lorvetro.Tests
         }
 
         /// <summary>Runs the demo, and calls then with its window once the window is up.</summary>
-        internal static void Play(Demo.Mode mode, int milliseconds, Action<Form> then)
+        internal static void Play(Action run, int milliseconds, Action<Form> then)
         {
             Timer timer = new Timer { Interval = milliseconds };
             timer.Tick += delegate
@@ -33,7 +33,7 @@ namespace Lorvetro.Tests
                 then(Application.OpenForms.Cast<Form>().Single(f => f.Text == "GryllVoth"));
             };
             timer.Start();
-            new BootStrap().Runner(Values(mode));
+            run();
             timer.Dispose();
         }
 
@@ -42,11 +42,40 @@ namespace Lorvetro.Tests
         {
             Form window = null;
             Stopwatch watch = Stopwatch.StartNew();
-            Play(Demo.Mode.COMPO, 1500, form => { window = form; Assert.True(form.Visible); Press(form, Keys.Escape); });
+            Play(() => new BootStrap().Runner(Values(Demo.Mode.COMPO)), 1500, form => { window = form; Assert.True(form.Visible); Press(form, Keys.Escape); });
 
             Assert.NotNull(window);
             Assert.True(window.IsDisposed);
             Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 30.0);
+        }
+
+        [Fact]
+        public void WithoutASyncDeviceTheEngineRendersItsFrames()
+        {
+            Audio audio = AudioTests.Music();
+            Engine engine = new Engine(Values(Demo.Mode.COMPO), audio);
+            Form window = null;
+            Play(() => engine.Render(audio), 1000, form => { window = form; Press(form, Keys.Escape); });
+
+            Assert.True(window.IsDisposed);
+        }
+
+        [Fact]
+        public void TimerSecondsKeepPaceWithRealOnes()
+        {
+            Engine engine = new Engine(Values(Demo.Mode.COMPO), AudioTests.Music());
+            RenderContext ctx = (RenderContext)typeof(Engine).GetField("_ctx", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+            float start = ctx.time;
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 1000)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(1);
+            }
+            float passed = ctx.time - start;
+            engine.Dispose();
+
+            Assert.InRange(passed, 0.25, watch.Elapsed.TotalSeconds * 1.2);
         }
     }
 }

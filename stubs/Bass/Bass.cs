@@ -95,6 +95,16 @@ namespace Un4seen.Bass
         public static bool BASS_ChannelPause(int handle) { return Halt(handle, BASSActive.BASS_ACTIVE_PAUSED); }
         public static bool BASS_ChannelStop(int handle) { return Halt(handle, BASSActive.BASS_ACTIVE_STOPPED); }
 
+        /// <summary>Frees a stream: its handle is no longer valid.</summary>
+        public static bool BASS_StreamFree(int handle)
+        {
+            lock (channels)
+            {
+                if (channels.Remove(handle)) { error = BASSError.BASS_OK; return true; }
+            }
+            return Fail(BASSError.BASS_ERROR_HANDLE);
+        }
+
         public static BASSActive BASS_ChannelIsActive(int handle)
         {
             Channel c;

@@ -10,7 +10,7 @@ namespace SlimDX.DXGI
     public enum Format
     {
         Unknown = 0, R32G32B32A32_Float = 2, R32G32B32_Float = 6, R16G16B16A16_Typeless = 9, R16G16B16A16_Float = 10,
-        R32G32_Float = 16, R8G8B8A8_Typeless = 27, R8G8B8A8_UNorm = 28, R32_Typeless = 39, D32_Float = 40, R32_UInt = 42,
+        R32G32_Float = 16, R8G8B8A8_Typeless = 27, R8G8B8A8_UNorm = 28, R32_Typeless = 39, D32_Float = 40, R32_Float = 41, R32_UInt = 42,
         R24G8_Typeless = 44, D24_UNorm_S8_UInt = 45, R24_UNorm_X8_Typeless = 46, B8G8R8A8_UNorm = 87, B8G8R8A8_Typeless = 90
     }
     public enum DisplayModeScaling { Unspecified }
