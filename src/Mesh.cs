@@ -43,13 +43,12 @@ namespace Lorvetro
                                             v.X * mat.M12 + v.Y * mat.M22 + v.Z * mat.M32 + mat.M42,
                                             v.X * mat.M13 + v.Y * mat.M23 + v.Z * mat.M33 + mat.M43);
 
-                // The radius is pushed through the upper 3x3 as the vector (r,r,r), and the
-                // largest component is kept. For example, diag(2,3,1) with r = 1 gives (2,3,1), so
-                // the new radius is 3.
-                v.X = v.Y = v.Z = sphere.Radius;
-                Vector3 scale = new Vector3(v.X * mat.M11 + v.Y * mat.M21 + v.Z * mat.M31,
-                                            v.X * mat.M12 + v.Y * mat.M22 + v.Z * mat.M32,
-                                            v.X * mat.M13 + v.Y * mat.M23 + v.Z * mat.M33);
+                // The radius is stretched by the length of each axis's row of the upper 3x3, and
+                // the largest is kept. For example, diag(2,3,1) with r = 1 gives (2,3,1), so the
+                // new radius is 3; a rotation keeps r.
+                Vector3 scale = sphere.Radius * new Vector3(new Vector3(mat.M11, mat.M12, mat.M13).Length(),
+                                                            new Vector3(mat.M21, mat.M22, mat.M23).Length(),
+                                                            new Vector3(mat.M31, mat.M32, mat.M33).Length());
                 sphere.Radius = scale.X;
                 if (sphere.Radius < scale.Y) sphere.Radius = scale.Y;
                 if (sphere.Radius < scale.Z) sphere.Radius = scale.Z;                             
@@ -186,7 +185,7 @@ namespace Lorvetro
         int numFace;
 
 
-        VertexBufferBinding[] nullBinding = new VertexBufferBinding[3];
+        VertexBufferBinding[] nullBinding = new VertexBufferBinding[4];
         bool gpuBuffersInitialized = false;
 
         List<Vector3> cpu_pnts;
@@ -411,7 +410,7 @@ namespace Lorvetro
             {
                 // Reads m's CPU lists, so m must not have been uploaded with InitGpuBuffers, which
                 // nulls cpu_inds and cpu_pnts.
-                int face = (int)(((float)(m.numFace - 1)) * (float)rand.NextDouble());
+                int face = rand.Next(m.numFace);
                 Vector3 p0 = m.cpu_pnts[m.cpu_inds[face * 3]];
                 Vector3 p1 = m.cpu_pnts[m.cpu_inds[face * 3 + 1]];
                 Vector3 p2 = m.cpu_pnts[m.cpu_inds[face * 3 + 2]];
@@ -1013,10 +1012,9 @@ namespace Lorvetro
             localBounds.Center = new Vector3(v.X * mat.M11 + v.Y * mat.M21 + v.Z * mat.M31 + mat.M41,
                                         v.X * mat.M12 + v.Y * mat.M22 + v.Z * mat.M32 + mat.M42,
                                         v.X * mat.M13 + v.Y * mat.M23 + v.Z * mat.M33 + mat.M43);
-            v.X = v.Y = v.Z = localBounds.Radius;
-            Vector3 scale = new Vector3(v.X * mat.M11 + v.Y * mat.M21 + v.Z * mat.M31,
-                                        v.X * mat.M12 + v.Y * mat.M22 + v.Z * mat.M32,
-                                        v.X * mat.M13 + v.Y * mat.M23 + v.Z * mat.M33);
+            Vector3 scale = localBounds.Radius * new Vector3(new Vector3(mat.M11, mat.M12, mat.M13).Length(),
+                                                             new Vector3(mat.M21, mat.M22, mat.M23).Length(),
+                                                             new Vector3(mat.M31, mat.M32, mat.M33).Length());
             localBounds.Radius = scale.X;
             if (localBounds.Radius < scale.Y) localBounds.Radius = scale.Y;
             if (localBounds.Radius < scale.Z) localBounds.Radius = scale.Z;
@@ -1045,10 +1043,13 @@ namespace Lorvetro
             {
                 for(int i=0; i<boundingSpheres.Count; i++)
                 {
+                    boundingSpheres[i].sphere.Center *= scale;
                     boundingSpheres[i].sphere.Radius *= scale;
                 }
             }
 
+            // The centres scale about the origin with the points.
+            localBounds.Center *= scale;
             localBounds.Radius *= scale;
 
             for (int i = 0; i < numPnts; i++)
@@ -1063,12 +1064,17 @@ namespace Lorvetro
             if(sy>s) s=sy;
             if(sz>s) s=sz;
 
-            // The radii grow by the largest factor so they still cover the scaled points.
+            // The radii grow by the largest factor so they still cover the scaled points, and the
+            // centres scale with the points.
+            Vector3 c = localBounds.Center;
+            localBounds.Center = new Vector3(c.X * sx, c.Y * sy, c.Z * sz);
             localBounds.Radius *= s;
             if(boundingSpheres!=null)
             {
                 for(int i=0; i<boundingSpheres.Count; i++)
                 {
+                    c = boundingSpheres[i].sphere.Center;
+                    boundingSpheres[i].sphere.Center = new Vector3(c.X * sx, c.Y * sy, c.Z * sz);
                     boundingSpheres[i].sphere.Radius *= s;
                 }
             }
@@ -1105,6 +1111,20 @@ namespace Lorvetro
                 v.X = v.Z;
                 v.Z = t;
                 cpu_pnts[i] = v;
+            }
+
+            // The normals and the cached bound centres swap with the points.
+            for (int i = 0; i < cpu_nrml.Count; i++)
+            {
+                cpu_nrml[i] = new Vector3(cpu_nrml[i].Z, cpu_nrml[i].Y, cpu_nrml[i].X);
+            }
+            localBounds.Center = new Vector3(localBounds.Center.Z, localBounds.Center.Y, localBounds.Center.X);
+            if (boundingSpheres != null)
+            {
+                foreach (Bounds b in boundingSpheres)
+                {
+                    b.sphere.Center = new Vector3(b.sphere.Center.Z, b.sphere.Center.Y, b.sphere.Center.X);
+                }
             }
         }
 
@@ -1289,8 +1309,8 @@ namespace Lorvetro
                 device.ImmediateContext.DrawIndexed(numFaces * 3, 0,0);
             }
 
-            // Buffers are unbound after the draw. nullBinding holds three empty bindings, so only
-            // the first three slots are cleared.
+            // Buffers are unbound after the draw. nullBinding holds four empty bindings, one for
+            // each stream a mesh can have.
             device.ImmediateContext.InputAssembler.SetIndexBuffer(null, Format.Unknown, 0);
             device.ImmediateContext.InputAssembler.SetVertexBuffers(0, nullBinding);
 
@@ -1298,6 +1318,7 @@ namespace Lorvetro
             if(tex2!=null) effect.GetVariableByName("tex2").AsResource().SetResource(null);
             if (tex3 != null) effect.GetVariableByName("tex3").AsResource().SetResource(null);
             if (tex4 != null) effect.GetVariableByName("tex4").AsResource().SetResource(null);
+            if (tex5 != null) effect.GetVariableByName("tex5").AsResource().SetResource(null);
         }
                 
         public void DrawMesh(RenderContext ctx, Effect effect, EffectTechnique technique, Texture tex, Matrix modelView)

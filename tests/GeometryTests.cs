@@ -1,3 +1,4 @@
+using System;
 using SlimDX;
 using Lorvetro;
 using Xunit;
@@ -62,6 +63,36 @@ namespace Lorvetro.Tests
 
             Assert.False(station.LineIntersects(new Vector3(x + 5, 0, 0), new Vector3(x + 5, 0, 10), out hit));
             Assert.False(station.SphereCollides(new Vector3(x + 5, 0, 0), new Vector3(x + 5, 0, 10), 1.1f));
+        }
+
+        static Vector3 Turn(Vector3 v, Matrix m)
+        {
+            Vector4 t = Vector3.Transform(v, m);
+            return new Vector3(t.X, t.Y, t.Z);
+        }
+
+        [Fact]
+        public void PartsAreStillHitAfterTheMeshIsScaledTurnedOrTransformed()
+        {
+            Vector3 hit;
+            Mesh scaled = new Mesh();
+            scaled.Append(QuadAt(10, 5));
+            scaled.Scale(2.0f);
+            scaled.Rotate90Y();
+            scaled.CreateTriangleIntersectionStructure();
+            // The quad now stands at x = 10, over z 18 to 22.
+            Assert.True(scaled.LineIntersects(new Vector3(0, 0, 20), new Vector3(20, 0, 20), out hit));
+            Assert.Equal(10.0f, hit.X, 4);
+
+            // This rotation turns the diagonal (1,1,1) onto -z.
+            Matrix turn = Matrix.RotationZ(-(float)Math.PI / 4) * Matrix.RotationY((float)Math.Atan2(Math.Sqrt(2.0 / 3.0), -Math.Sqrt(1.0 / 3.0)));
+            Mesh turned = new Mesh();
+            turned.Append(QuadAt(10, 5));
+            turned.CalculateVertexNormals();
+            turned.Transform(turn);
+            turned.CreateTriangleIntersectionStructure();
+            Assert.True(turned.LineIntersects(Turn(new Vector3(10.5f, 0.5f, 0), turn), Turn(new Vector3(10.5f, 0.5f, 10), turn), out hit));
+            Assert.Equal(0.0f, Vector3.Distance(Turn(new Vector3(10.5f, 0.5f, 5), turn), hit), 3);
         }
     }
 }
