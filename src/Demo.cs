@@ -8,12 +8,10 @@ using MessageBox = System.Windows.Forms.MessageBox;
 using Resource = SlimDX.Direct3D11.Resource;
 using ResourceOptionFlags = SlimDX.Direct3D11.ResourceOptionFlags;
 
-using singlet3 = SlimDX.Vector3;
 using System.Windows.Forms;
 using Un4seen.Bass;
 
 using Buffer = SlimDX.Direct3D11.Buffer;
-using Device = SlimDX.Direct3D11.Device;
 
 
 namespace Lorvetro

@@ -6,7 +6,6 @@ using SlimDX.DXGI;
 using SlimDX.Direct3D11;
 using System.IO;
 using Buffer = SlimDX.Direct3D11.Buffer;
-using Device = SlimDX.Direct3D11.Device;
 
 namespace Lorvetro
 {

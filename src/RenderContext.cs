@@ -1,6 +1,5 @@
 using System;
 using SlimDX;
-using Device = SlimDX.Direct3D11.Device;
 using Resource = SlimDX.Direct3D11.Resource;
 using SlimDX.Direct3D11;
 using System.Runtime.CompilerServices;

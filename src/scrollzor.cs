@@ -6,7 +6,6 @@ using SlimDX.DXGI;
 using SlimDX.D3DCompiler;
 using SlimDX.Windows;
 using SlimDX.Direct3D11;
-using Device = SlimDX.Direct3D11.Device;
 using Resource = SlimDX.Direct3D11.Resource;
 using System.Text;
 
