@@ -42,7 +42,7 @@ namespace Lorvetro
 
         /// <name>Private Members</name>
         /// <remarks>
-        /// Defines the Sybc Base Data used to track with the sync_tracker.
+        /// Defines the Sync Base Data used to track with the sync_tracker.
         /// </remarks>
         private String sbase;
         /// <summary>
@@ -139,9 +139,6 @@ namespace Lorvetro
         /// </summary>
         private void request_track_data(String name, int idx)
         {
-            byte GET_TRACK = 2;
-            string idxstr = idx.ToString();
-            byte[] id = str2bytes(idxstr, 4);
             byte[] n = int2bytes(idx);
             int len = Encoding.UTF8.GetByteCount(name);
             byte[] sz = int2bytes(len);
@@ -209,8 +206,7 @@ namespace Lorvetro
             // Process All Pending MSGs from Client / Daemon
             while (s.DataAvailable)
             {
-                byte cmd = 0xff;
-                cmd = (byte)s.ReadByte();
+                byte cmd = (byte)s.ReadByte();
                 switch (cmd)
                 {
                     case SET_KEY:
@@ -221,9 +217,9 @@ namespace Lorvetro
                         break;
                     case SET_ROW:
                         {
-                            byte[] roww = new byte[4];
-                            read_all(sock.GetStream(), roww, 4);
-                            recv_row = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(roww, 0));
+                            byte[] row_buf = new byte[4];
+                            read_all(sock.GetStream(), row_buf, 4);
+                            recv_row = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(row_buf, 0));
                             set_row(recv_row);
                         }
                         break;
@@ -255,11 +251,10 @@ namespace Lorvetro
                 // messages.
                 if (sock.Connected && row != recv_row)
                 {
-                    byte CMD = SET_ROW;
                     int rowx = IPAddress.HostToNetworkOrder(recv_row);
                     try
                     {
-                        s.WriteByte(CMD);
+                        s.WriteByte(SET_ROW);
                         s.Write(BitConverter.GetBytes(rowx), 0, 4);
                         row = recv_row;
                     }
@@ -280,7 +275,6 @@ namespace Lorvetro
         {
             foreach (Track t in data.Tracks)
             {
-                String s = t.name;
                 t.save_data("../../../data/" + t.name + ".track");
             }
         }
@@ -322,16 +316,16 @@ namespace Lorvetro
             row = BitConverter.ToInt32(data_buf, 4);
             row = IPAddress.NetworkToHostOrder(row);
 
-            uint foo;
+            uint bits;
             float val;
 
             // The float bits are byte-swapped as an int and then reinterpreted, because
             // NetworkToHostOrder has no float overload.
-            foo = System.BitConverter.ToUInt32(data_buf, 8);
-            foo = (uint)System.Net.IPAddress.NetworkToHostOrder((int)foo);
+            bits = BitConverter.ToUInt32(data_buf, 8);
+            bits = (uint)IPAddress.NetworkToHostOrder((int)bits);
 
-            byte[] bar = System.BitConverter.GetBytes(foo);
-            val = System.BitConverter.ToSingle(bar, 0);
+            byte[] bits_buf = BitConverter.GetBytes(bits);
+            val = BitConverter.ToSingle(bits_buf, 0);
 
             Key.KeyType type = (Key.KeyType)data_buf[12];
             k = new Key(row, val, type);
@@ -365,11 +359,6 @@ namespace Lorvetro
         {
             byte[] b = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(i));
             return b;
-        }
-        private int bytes2int(byte[] b)
-        {
-            int i = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(b, 0));
-            return i;
         }
         /// <summary>
         /// The output is zero-padded or must be large enough; the encoded bytes have to fit within
