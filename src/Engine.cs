@@ -405,7 +405,7 @@ namespace Lorvetro
 
                 // Base theta spreads the probes over about half a turn (0 to 3.14) by index, with
                 // ±0.4 jitter. Phi is jittered by ±0.78.
-                t.theta = (-1.0f + 2.0f * (float)rnd.NextDouble()) * 0.4f + ((float)i / (float)probeCount) * 3.14f;
+                t.theta = (-1.0f + 2.0f * (float)rnd.NextDouble()) * 0.4f + ((float)i / probeCount) * 3.14f;
                 t.phi = (-1.0f + 2.0f * (float)rnd.NextDouble()) * 0.78f;
 
                 t.deltaTheta = (-1.0f + 2.0f * (float)rnd.NextDouble()) * 0.2f;
@@ -578,7 +578,7 @@ namespace Lorvetro
                 int sam = (int)(dist * 48.0f);
                 for( int j = 1; j < sam; j++ )
                 {
-                    float f = (float)j / (float)sam;
+                    float f = (float)j / sam;
                     Vector3 pos = Vector3.Lerp(_laserTorpedosInProgress[i].origin, _laserTorpedosInProgress[i].target, f);
                     float timeOffset = _laserTorpedosInProgress[i].timeToFire + f * (_laserTorpedosInProgress[i].timeOfImpact - _laserTorpedosInProgress[i].timeToFire);
                     _explosionsInProgress.ExplosionParticle(pos, 0.1f, timeOffset,
@@ -816,7 +816,7 @@ namespace Lorvetro
             // Time is advanced by a fixed 20 ms per tick rather than by measured elapsed time, so
             // _ctx.time drifts if ticks are delayed. Only the timer SetupForm starts has this
             // handler.
-            _ctx.time += (float)_timer.Interval / 1000.0f;
+            _ctx.time += _timer.Interval / 1000.0f;
         }
 
         private void _form_FormClosed(object sender, FormClosedEventArgs e)
@@ -1078,17 +1078,17 @@ namespace Lorvetro
                 // goes out of range. For example row 10 gives vary 2.5, so xx is halfway between
                 // entries 2 and 3.
                 float vary = (float)row / 4.0f;
-                int i = (int)Math.Floor((double)vary);
+                int i = (int)Math.Floor(vary);
                 float x0 = autoFocusFuck[i & 1023];
                 float x1 = autoFocusFuck[(i + 1) & 1023];
-                float lerp = (float)vary - i;
+                float lerp = vary - i;
                 float xx = x0 + lerp * (x1 - x0);
 
                 vary = (float)row / 3.0f;
-                i = (int)Math.Floor((double)vary);
+                i = (int)Math.Floor(vary);
                 x0 = autoFocusFuck[i & 1023];
                 x1 = autoFocusFuck[(i + 1) & 1023];
-                lerp = (float)vary - i;
+                lerp = vary - i;
                 // Most table entries are 1.0, so xx2 is usually 0. It rises by up to 2.5 only near
                 // the roughly 5% of entries that hold a random value.
                 float xx2 = (1.0f - (x0 + lerp * (x1 - x0))) * 2.5f;
@@ -1097,7 +1097,7 @@ namespace Lorvetro
                 float scbF = _tFade.sync_get_val(row) * xx + xx2;
                 _ctx.SetSunBlurOverlay(_tSun.sync_get_val(row), _tBlur.sync_get_val(row) * 1.0f, _tOverlay.sync_get_val(row));
 
-                _ctx.proj = Matrix.PerspectiveFovLH(0.785f, (float)_ctx.rtw / (float)_ctx.rth, 1.0f, 100.0f);
+                _ctx.proj = Matrix.PerspectiveFovLH(0.785f, (float)_ctx.rtw / _ctx.rth, 1.0f, 100.0f);
 
                 {
                     // global scale fade

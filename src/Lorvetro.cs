@@ -59,7 +59,7 @@ namespace Lorvetro
             Bass.BASS_Init(-1, replayRate, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
 
             // create a stream
-            stream = Bass.BASS_StreamCreateFile(_hGCFile.AddrOfPinnedObject(), (long)0, (long)fileLength, BASSFlag.BASS_SAMPLE_FLOAT);
+            stream = Bass.BASS_StreamCreateFile(_hGCFile.AddrOfPinnedObject(), 0, fileLength, BASSFlag.BASS_SAMPLE_FLOAT);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace Lorvetro
         /// </summary>
         public void bass_set_row(int row)
         {
-            long pos = Bass.BASS_ChannelSeconds2Bytes(stream, (double)row / row_rate);
+            long pos = Bass.BASS_ChannelSeconds2Bytes(stream, row / row_rate);
             Bass.BASS_ChannelSetPosition(stream, pos, BASSMode.BASS_POS_BYTE);
         }
 

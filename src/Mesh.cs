@@ -318,7 +318,7 @@ namespace Lorvetro
                 // The normal channel holds no normal here. It carries time of impact, animation
                 // index and size for the particle shader, and all four corners get the same
                 // values.
-                cpu_nrml.Add(new Vector3(timeOfImpact, (float)animationIndex, size));                
+                cpu_nrml.Add(new Vector3(timeOfImpact, animationIndex, size));                
                 cpu_cols.Add(color);
             }
         }

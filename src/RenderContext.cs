@@ -38,8 +38,8 @@ namespace Lorvetro {
         }
 
         private void InitRenderTargetInternal(RenderTargetView rtView, DepthStencilView dsView, int width, int height, bool clear) {
-            vp.Width = (float) width;
-            vp.Height = (float) height;
+            vp.Width = width;
+            vp.Height = height;
             rtw = width;
             rth = height;
             dsv = dsView;
@@ -106,7 +106,7 @@ namespace Lorvetro {
             // Billboard axes are zeroed here. A caller drawing billboards must set them after this
             // call.
             cb.billUp = cb.billRight = new Vector4(0.0f);
-            cb.timeAmpRtwRth = new Vector4(time, 1.0f, (float) rtw, (float) rth);
+            cb.timeAmpRtwRth = new Vector4(time, 1.0f, rtw, rth);
             // Near and far are fixed at 1 and 100 no matter what proj uses.
             cb.nearFarZ = new Vector4(1.0f, 100.0f, 0.0f, 0.0f);
 

@@ -20,7 +20,7 @@ namespace Lorvetro
 
         public int num_keys
         {
-            get { return keys.Count<Key>(); }
+            get { return keys.Count; }
         }
 
 
@@ -28,13 +28,13 @@ namespace Lorvetro
 
         private static float key_linear( Key[] k, double row)
         {
-            double t = (double)(row - k[0].Row)/ (double)(k[1].Row- k[0].Row);
+            double t = (row - k[0].Row)/ (k[1].Row- k[0].Row);
             return (float)(k[0].Value + (k[1].Value- k[0].Value)*t);
         }
 
         private static float key_smooth(Key[] k, double row)
         {
-            double t = (double)(row - k[0].Row) / (double)(k[1].Row - k[0].Row);
+            double t = (row - k[0].Row) / (k[1].Row - k[0].Row);
             // Smoothstep, e.g. t = 0.25 becomes 0.15625, easing in and out at both keys.
             t = t*t*(3.0-2.0*t);
             return (float)(k[0].Value + (k[1].Value - k[0].Value) * t);
@@ -97,7 +97,7 @@ namespace Lorvetro
         /// <param name="k"></param>
         public void sync_set_key(Key k)
         {
-            // let's not recompute this threen times
+            // let's not recompute this three times
             int idx = sync_find_key(k.Row);
             if (idx < 0)
                 idx = -idx - 1;
