@@ -202,8 +202,8 @@ namespace Lorvetro
         {
             Matrix probeMatrix = SetupProbeTransform(probe, time);
             Vector3 pos = new Vector3(0.0f);
-            Vector4 ply = Vector3.Transform(pos, probeMatrix);
-            pos.X = ply.X; pos.Y = ply.Y; pos.Z = ply.Z;
+            Vector4 transformed = Vector3.Transform(pos, probeMatrix);
+            pos.X = transformed.X; pos.Y = transformed.Y; pos.Z = transformed.Z;
             return pos;
         }
 
@@ -702,7 +702,6 @@ namespace Lorvetro
         {
             Random rnd = new Random();
             bool valid = false;
-            int attempts = 0;
             
             Vector3 normal, tangent;
             m.RandomPoint(rnd, out _camTargetInProgress, out normal, out tangent);
@@ -717,11 +716,7 @@ namespace Lorvetro
                 p0.Z = minv.Z + (maxv.Z - minv.Z) * (float)rnd.NextDouble();
                 p1.Z = minv.Z + (maxv.Z - minv.Z) * (float)rnd.NextDouble();
 
-                valid = true;
-
-                Vector3 t = Vector3.Normalize((p1 - p0));
                 valid = m.SphereCollides(p0, p1, 1.1f);
-                if ( valid ) attempts++;
 
             } while (valid);
         }
@@ -885,7 +880,6 @@ namespace Lorvetro
             _disposables.Where(n => n != null).Reverse().ToList().ForEach(n => 
             { 
                 n.Dispose(); 
-                n = null; 
             });
 
             if (_stationInProgress != null) _stationInProgress.Dispose();
@@ -906,7 +900,6 @@ namespace Lorvetro
             _mutter = null;
             _solar = null;
             _taper = null;
-            _station = null;
         }
 
         IList<IDisposable> _disposables;
@@ -935,11 +928,6 @@ namespace Lorvetro
                 try
                 {
                     #region 'hot compile'
-                    StreamReader sr = File.OpenText(file.FullName);
-
-                    string shaderSrc = sr.ReadToEnd();
-                    sr.Close();
-
                     // Every compile adds new bytecode and effect objects to _disposables. A
                     // replaced effect is removed from the dictionary but stays alive until
                     // Dispose.
@@ -973,8 +961,6 @@ namespace Lorvetro
                 }
             }
         }
-
-        private float _counter = 0.0f;
 
         private int once = 0;
 
@@ -1047,9 +1033,7 @@ namespace Lorvetro
                 // no depth buffer here. we're just going to render entire screen quad textures
                 _ctx.SetRenderTarget(_mainRt, _depth, true);
 
-                Effect gv = _effects["TexTri"];
-
-                Effect effect = gv;
+                Effect effect = _effects["TexTri"];
 
                 // The mode track selects the final post-process technique by exact float equality.
                 // Any other value keeps the technique from the previous frame, or "PostProcess" if
@@ -1162,14 +1146,12 @@ namespace Lorvetro
                         _laserTorpedosInProgress = null;
                         _explosionsInProgress = null;
                         _stationInProgress = null;
-                        _builderThread = null;
 
                         _builderThread = new Thread(spaceStation);
                         _builderThread.Start();
 
                         // we dont need the temporary one
                         if (tmp != null) tmp.Dispose();
-                        tmp = null;
 
                         // Clearing the technique falls back to "PostProcess" below unless the mode
                         // track picks one on a later frame.
@@ -1256,9 +1238,9 @@ namespace Lorvetro
                 // i render the quad on screen and uses my texturedquad-shader - as it does sampling : which I use - To apply the Post-Processes :)
                 if (postProcTech == null)
                 {
-                    postProcTech = gv.GetTechniqueByName("PostProcess");
+                    postProcTech = effect.GetTechniqueByName("PostProcess");
                 }
-                _quad.DrawPostProcess(_ctx, gv, postProcTech, _glow.GlowTex(), _mainRt, _noise, _depth, _randNorm);
+                _quad.DrawPostProcess(_ctx, effect, postProcTech, _glow.GlowTex(), _mainRt, _noise, _depth, _randNorm);
 
                 // clear any pipeline state
                 _ctx.d3d.ImmediateContext.ClearState();
