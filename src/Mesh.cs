@@ -67,10 +67,10 @@ namespace Lorvetro
 
             public Triangle(Vector3 p0, Vector3 p1, Vector3 p2)
             {
-                Vector3 v0 = Vector3.Subtract(p1, p0);
-                Vector3 v1 = Vector3.Subtract(p2, p0);
+                Vector3 e0 = Vector3.Subtract(p1, p0);
+                Vector3 e1 = Vector3.Subtract(p2, p0);
 
-                n = Vector3.Normalize(Vector3.Cross(v0, v1));
+                n = Vector3.Normalize(Vector3.Cross(e0, e1));
                 // pd is the plane offset, so dot(n, p) + pd is 0 for any point on the triangle's
                 // plane.
                 pd = -Vector3.Dot(n, p0);
@@ -124,9 +124,9 @@ namespace Lorvetro
 
                 // Separating-plane test. The centre lies farther from the triangle's plane than
                 // the radius when dot/|n| > r; both sides are squared so no square root is needed.
-                bool parallel = dot * dot > radius2 * dist2;
+                bool beyondPlane = dot * dot > radius2 * dist2;
 
-                if (parallel) return false;
+                if (beyondPlane) return false;
 
                 float aa = Vector3.Dot(A, A);
                 float ab = Vector3.Dot(A, B);
@@ -478,7 +478,7 @@ namespace Lorvetro
             {
                 Vector3 v = RandomPoint(rand, minv, maxv);
                 cpu_pnts[i * 4 + 0] = v;
-                cpu_pnts[i * 4 + 1] = v; ;
+                cpu_pnts[i * 4 + 1] = v;
                 cpu_pnts[i * 4 + 2] = v;
                 cpu_pnts[i * 4 + 3] = v;
             }
@@ -585,8 +585,6 @@ namespace Lorvetro
 
             numPnts = numFace * 3;
 
-            pnts = null; uv = null; cols = null; inds = null;
-
             CalculateVertexNormals();            
         }
 
@@ -659,8 +657,7 @@ namespace Lorvetro
 
                 Mesh m2 = new Mesh();
                 m2.Append(seedMesh);
-                Matrix m0 = scaleMat*mat;
-                m2.Transform(m0);
+                m2.Transform(scaleMat*mat);
 
                 m.Append(m2);
             }

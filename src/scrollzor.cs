@@ -26,8 +26,8 @@ namespace Lorvetro {
         public Scrollzor() {
             SetupFont();
             var len = text.Length;
-            for(var _i = 0; _i < len; _i++) {
-                char c = text[_i];
+            for(var i = 0; i < len; i++) {
+                char c = text[i];
                 // A space only advances the pen by 5 units. A letter advances it by 15.
                 if(c == ' ') { //if space 
                     scrollMesh.Translate(0, 0, -5); //move bar!
@@ -43,17 +43,16 @@ namespace Lorvetro {
         }
 
         public void Draw(RenderContext ctx, float time, Texture tex, Effect effect, EffectTechnique technique) {
-            var yRot = Matrix.RotationY(-1.57f);
-            yRot *= Matrix.RotationX(2.5700002f);
+            var modelView = Matrix.RotationY(-1.57f);
+            modelView *= Matrix.RotationX(2.5700002f);
             // The offset along x grows by 0.35 per time unit, which makes the text scroll. At time
             // 0 it starts at -1.
-            yRot *= Matrix.Translation(time * 0.35f - 1.0f, -0.01f, 10.0f);
+            modelView *= Matrix.Translation(time * 0.35f - 1.0f, -0.01f, 10.0f);
             float scale = 1f;
             // The negative x scale mirrors the text. It cancels the mirror already baked into the
             // letter meshes.
-            yRot *= Matrix.Scaling(-scale, scale, scale);
+            modelView *= Matrix.Scaling(-scale, scale, scale);
 
-            Matrix modelView = yRot;
             scrollMesh.DrawMesh(ctx, effect, technique, tex, modelView);
         }
 
